@@ -1,0 +1,463 @@
+using Microsoft.VisualBasic;
+using Microsoft.VisualBasic.CompilerServices;
+using IXVINOR_ClassLib;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Windows.Forms;
+namespace PelbeTor
+{
+	public class FTPClientHelper
+	{
+		public Utilities.FTP.FTPclient cnFTP;
+		public string LastErrorMessage;
+		private string _Local_CurrentDirectory;
+		private bool _AutoDeleteOnGet;
+		private bool _AutoOverwrite;
+		public string Local_CurrentDirectory
+		{
+			get
+			{
+				return _Local_CurrentDirectory;
+			}
+			set
+			{
+				_Local_CurrentDirectory = value;
+			}
+		}
+		public string FTP_CurrentDirectory
+		{
+			get
+			{
+				return cnFTP.CurrentDirectory;
+			}
+			set
+			{
+				// A trailing slash is always appended, so "/in" becomes "/in/".
+				cnFTP.CurrentDirectory = value;
+				if (!cnFTP.CurrentDirectory.EndsWith("/"))
+				{
+					Utilities.FTP.FTPclient obj = cnFTP;
+					obj.CurrentDirectory += "/";
+				}
+			}
+		}
+		public bool AutoDeleteOnGet
+		{
+			get
+			{
+				return _AutoDeleteOnGet;
+			}
+			set
+			{
+				_AutoDeleteOnGet = value;
+			}
+		}
+		public bool AutoOverwrite
+		{
+			get
+			{
+				return _AutoOverwrite;
+			}
+			set
+			{
+				_AutoOverwrite = value;
+			}
+		}
+		public int AutoRetry
+		{
+			get
+			{
+				return cnFTP.Retry;
+			}
+			set
+			{
+				cnFTP.Retry = value;
+			}
+		}
+		public FTPClientHelper(string pServer = "", string pUserName = "", string pPassword = "", bool pPassiveMode = true, bool pUseSSL = false, string pLocal_CurrentDirectory = "", string pFTP_CurrentDirectory = "/", bool pAutoDeleteOnGet = false)
+		{
+			cnFTP = new Utilities.FTP.FTPclient();
+			_AutoDeleteOnGet = false;
+			_AutoOverwrite = true;
+			// An empty remote directory falls back to the root "/".
+			SetParams(pServer, pUserName, pPassword, pPassiveMode, pUseSSL, pLocal_CurrentDirectory, Conversions.ToString(RuntimeHelpers.GetObjectValue(Interaction.IIf(Operators.CompareString(pFTP_CurrentDirectory, "", TextCompare: false) == 0, "/", pFTP_CurrentDirectory))), pAutoDeleteOnGet);
+		}
+		public void SetParams(string pServer, string pUserName, string pPassword, bool pPassiveMode = true, bool pUseSSL = false, string pLocal_CurrentDirectory = "", string pFTP_CurrentDirectory = "/", bool pAutoDeleteOnGet = false)
+		{
+			cnFTP.Hostname = pServer;
+			cnFTP.Username = pUserName;
+			cnFTP.Password = pPassword;
+			cnFTP.UsePassiveMode = pPassiveMode;
+			cnFTP.UseSSL = pUseSSL;
+			Local_CurrentDirectory = pLocal_CurrentDirectory;
+			FTP_CurrentDirectory = pFTP_CurrentDirectory;
+			AutoDeleteOnGet = pAutoDeleteOnGet;
+		}
+		public bool FTPSend(string pFichier, string pRepDestination = "", ProgressBar PB = null, bool InitPB = true, string pFichierDestination = "", bool pUseRename = false, dlgFTPNotify pNotifySub = null)
+		{
+			string text = pFichierDestination;
+			if (Operators.CompareString(text, "", TextCompare: false) == 0)
+			{
+				text = pFichier;
+			}
+			// Only the bare file name is kept from either path style. A separator at index 0 is
+			// not stripped, so "/x" stays "/x".
+			if (text.LastIndexOf("/") > 0)
+			{
+				text = text.Substring(checked(text.LastIndexOf("/") + 1));
+			}
+			if (text.LastIndexOf("\\") > 0)
+			{
+				text = text.Substring(checked(text.LastIndexOf("\\") + 1));
+			}
+			try
+			{
+				// Creating the destination folder is best effort: an error, such as the folder
+				// already existing, is swallowed and the upload is still attempted.
+				if (Operators.CompareString(pRepDestination, "", TextCompare: false) != 0)
+				{
+					cnFTP.FtpCreateDirectory(pRepDestination);
+				}
+			}
+			catch (Exception ex)
+			{
+				ProjectData.SetProjectError(ex);
+				ProjectData.ClearProjectError();
+			}
+			int val = 0;
+			if (PB != null || pNotifySub != null)
+			{
+				FileInfo fileInfo = new FileInfo(pFichier);
+				long length = fileInfo.Length;
+				if (PB != null)
+				{
+					if (InitPB && length > 0)
+					{
+						PB.Value = PB.Minimum;
+						// The bar maximum is its current value plus the file size in bytes, so a
+						// file over about 2 GB overflows the checked cast and throws.
+						PB.Maximum = checked((int)(PB.Value + length));
+					}
+					val = PB.Value;
+				}
+				cnFTP.Upload_FileSource = pFichier;
+				cnFTP.Upload_FileDestination = pRepDestination;
+				if (pUseRename)
+				{
+					// With pUseRename the file is written as name.sndtmp and renamed only after
+					// the byte count matches, so readers of the final name never see a partial
+					// file.
+					cnFTP.Upload_FileDestination += "/" + text + ".sndtmp";
+				}
+				else
+				{
+					cnFTP.Upload_FileDestination += "/" + text;
+				}
+				// The upload runs on a worker thread while this loop pumps the message queue, so
+				// the form stays responsive and the bar moves; re-entrant UI events can fire
+				// during the wait.
+				System.Threading.Thread thread = new System.Threading.Thread(cnFTP.Upload_Thread);
+				thread.Start();
+				while (thread.IsAlive)
+				{
+					if (PB != null)
+					{
+						// Progress is the starting value plus bytes written, clamped to Maximum.
+						// When InitPB is false, bytes are added onto whatever value the bar
+						// already held, so several files can share one bar.
+						PB.Value = Conversions.ToInteger(Objets.Min(Conversions.ToDouble(Operators.AddObject(val, cnFTP.BytesWritten)), (double)PB.Maximum));
+					}
+					if (pNotifySub != null)
+					{
+						pNotifySub(Conversions.ToInteger(cnFTP.BytesWritten), checked((int)length));
+					}
+					Application.DoEvents();
+					System.Threading.Thread.Sleep(100);
+				}
+				if (PB != null)
+				{
+					PB.Value = Conversions.ToInteger(Objets.Min(Conversions.ToDouble(Operators.AddObject(val, cnFTP.BytesWritten)), (double)PB.Maximum));
+				}
+				if (pNotifySub != null)
+				{
+					pNotifySub(Conversions.ToInteger(cnFTP.BytesWritten), checked((int)length));
+				}
+				// Success is judged by byte count against the local length read before the upload
+				// started, so a file that grows or shrinks during the transfer fails here even if
+				// the server reported no error.
+				if (Operators.ConditionalCompareObjectNotEqual(cnFTP.BytesWritten, length, TextCompare: false))
+				{
+					throw new Exception(Conversions.ToString(Operators.AddObject("Le nombre d'octets envoyés est différent de la taille du fichier (" + cnFTP.BytesWritten + "/" + length + ")  LastError=", cnFTP.LastErrorMessage)));
+				}
+				if (pUseRename)
+				{
+					// An existing target is deleted first, so a rename that fails leaves neither
+					// the old file nor the new one under the final name.
+					if (cnFTP.FtpFileExists(pRepDestination + "/" + text))
+					{
+						cnFTP.FtpDelete(pRepDestination + "/" + text);
+					}
+					if (!cnFTP.FtpRename(cnFTP.Upload_FileDestination, pRepDestination + "/" + text, Overwrite: true))
+					{
+						LastErrorMessage = Conversions.ToString(cnFTP.LastErrorMessage);
+						return false;
+					}
+				}
+				if (Operators.ConditionalCompareObjectEqual(cnFTP.LastErrorMessage, "", TextCompare: false))
+				{
+					return true;
+				}
+				LastErrorMessage = Conversions.ToString(cnFTP.LastErrorMessage);
+				return false;
+			}
+			if (pUseRename)
+			{
+				bool flag = cnFTP.Upload(pFichier, pRepDestination + "/" + text + ".sndtmp");
+				if (flag)
+				{
+					if (cnFTP.FtpFileExists(pRepDestination + "/" + text))
+					{
+						cnFTP.FtpDelete(pRepDestination + "/" + text);
+					}
+					// This path renames with Overwrite false, while the progress path passes true;
+					// the earlier delete is what clears the target here.
+					flag = cnFTP.FtpRename(pRepDestination + "/" + text + ".sndtmp", pRepDestination + "/" + text, Overwrite: false);
+				}
+				return flag;
+			}
+			return cnFTP.Upload(pFichier, pRepDestination + "/" + text);
+		}
+		public bool FTPMkDir(string pRep)
+		{
+			// Retry is forced to 1 for a single attempt, and the finally block restores the
+			// caller's value even when creation throws.
+			int retry = cnFTP.Retry;
+			cnFTP.Retry = 1;
+			try
+			{
+				return cnFTP.FtpCreateDirectory(pRep);
+			}
+			finally
+			{
+				cnFTP.Retry = retry;
+			}
+		}
+		private System.Threading.Thread _CurrentDownloadThread = null;
+		private bool _Downloading = false;
+		/// <summary>
+		/// Thread.Abort interrupts the download wherever it is, and the loop in FTPGet then stops
+		/// waiting. The optional state object is passed to the abort exception.
+		/// </summary>
+		public void KillCurrentDownloadThread(object pStateInfo = null)
+		{
+			if (_CurrentDownloadThread != null)
+			{
+				if (pStateInfo == null)
+				{
+					_CurrentDownloadThread.Abort();
+					return;
+				}
+				_CurrentDownloadThread.Abort(RuntimeHelpers.GetObjectValue(pStateInfo));
+			}
+		}
+		public bool Downloading
+		{
+			get
+			{
+				return _Downloading;
+			}
+		}
+		public bool FTPGet(string pFileName, string pRepDestination = "", string pFichierDestination = "", ProgressBar PB = null, bool InitPB = true, bool DontDelete = false, bool pUseRename = false)
+		{
+			try
+			{
+				int val = 0;
+				string text = pFileName;
+				string text2 = pFichierDestination;
+				if (Operators.CompareString(text2, "", TextCompare: false) == 0)
+				{
+					text2 = pFileName;
+				}
+				string text3 = pRepDestination;
+				if (Operators.CompareString(text3, "", TextCompare: false) == 0)
+				{
+					text3 = Local_CurrentDirectory;
+				}
+				if (!text3.EndsWith("\\") && !text3.EndsWith("/"))
+				{
+					text3 += "\\";
+				}
+				if (text2.LastIndexOf("/") > 0)
+				{
+					text2 = text2.Substring(checked(text2.LastIndexOf("/") + 1));
+				}
+				if (text2.LastIndexOf("\\") > 0)
+				{
+					text2 = text2.Substring(checked(text2.LastIndexOf("\\") + 1));
+				}
+				if (pUseRename)
+				{
+					// With pUseRename the remote file is first renamed to name.dwntmp, which marks
+					// it as being fetched. On success it is either deleted or renamed back; on
+					// failure it keeps the .dwntmp name.
+					text = pFileName + ".dwntmp";
+					cnFTP.FtpRename(pFileName, text, Overwrite: false);
+				}
+				// The size is taken from the renamed name, so it matches the file actually
+				// downloaded and the later byte-count check.
+				long fileSize = cnFTP.GetFileSize(text, false);
+				if (PB != null)
+				{
+					if (InitPB && fileSize > 0)
+					{
+						PB.Value = PB.Minimum;
+						PB.Maximum = checked((int)(PB.Value + fileSize));
+					}
+					val = PB.Value;
+					cnFTP.Download_FileSource = text;
+					cnFTP.Download_FileDestination = text3 + text2;
+					_CurrentDownloadThread = new System.Threading.Thread(cnFTP.Download_Thread);
+					_CurrentDownloadThread.Start();
+					_Downloading = true;
+					while (_CurrentDownloadThread.IsAlive)
+					{
+						PB.Value = Conversions.ToInteger(Objets.Min(Conversions.ToDouble(Operators.AddObject(val, cnFTP.BytesRead)), (double)PB.Maximum));
+						Application.DoEvents();
+						System.Threading.Thread.Sleep(50);
+					}
+					_Downloading = false;
+					PB.Value = Conversions.ToInteger(Objets.Min(Conversions.ToDouble(Operators.AddObject(val, cnFTP.BytesRead)), (double)PB.Maximum));
+					// A download counts only if the bytes read equal the server-reported size; a
+					// mismatch throws and is turned into a false return by the catch below.
+					if (Operators.ConditionalCompareObjectNotEqual(cnFTP.BytesRead, fileSize, TextCompare: false))
+					{
+						throw new Exception(Conversions.ToString(Operators.AddObject("Le nombre d'octets reçus est différent de la taille du fichier (" + cnFTP.BytesRead + "/" + fileSize + ")  LastError=", cnFTP.LastErrorMessage)));
+					}
+					if (Operators.ConditionalCompareObjectEqual(cnFTP.LastErrorMessage, "", TextCompare: false))
+					{
+						// Auto-delete on get wins over renaming back, and DontDelete lets a single
+						// call keep the remote file.
+						if (_AutoDeleteOnGet && !DontDelete)
+						{
+							cnFTP.FtpDelete(text);
+						}
+						else if (pUseRename)
+						{
+							cnFTP.FtpRename(text, pFileName, Overwrite: false);
+						}
+						return true;
+					}
+					LastErrorMessage = Conversions.ToString(cnFTP.LastErrorMessage);
+					return false;
+				}
+				// Without a progress bar AutoOverwrite is passed through; the threaded path does
+				// not pass it.
+				if (cnFTP.Download(text, text3 + text2, AutoOverwrite))
+				{
+					LastErrorMessage = "";
+					if (_AutoDeleteOnGet && !DontDelete)
+					{
+						cnFTP.FtpDelete(text);
+					}
+					else if (pUseRename)
+					{
+						cnFTP.FtpRename(text, pFileName, Overwrite: false);
+					}
+					return true;
+				}
+				LastErrorMessage = Conversions.ToString(cnFTP.LastErrorMessage);
+				return false;
+			}
+			catch (Exception ex)
+			{
+				ProjectData.SetProjectError(ex);
+				Exception ex2 = ex;
+				LastErrorMessage = ex2.Message;
+				ProjectData.ClearProjectError();
+				return false;
+			}
+		}
+		public void SetCurrentDirectory(string pRepertoire)
+		{
+			cnFTP.CurrentDirectory = pRepertoire;
+		}
+		public long FTPGetFileSize(string FileName, bool ZeroIfNotExist = true)
+		{
+			long fileSize;
+			try
+			{
+				fileSize = cnFTP.GetFileSize(FileName, false);
+			}
+			catch (Exception ex)
+			{
+				ProjectData.SetProjectError(ex);
+				Exception ex2 = ex;
+				// Only a message containing "(550)", the FTP file-unavailable reply, is mapped to
+				// 0; every other error is rethrown.
+				if (ZeroIfNotExist && ex2.Message.Contains("(550)"))
+				{
+					fileSize = 0L;
+					ProjectData.ClearProjectError();
+				}
+				else
+				{
+					throw;
+				}
+			}
+			return fileSize;
+		}
+		public DateTime FTPGetFileDateTime(string FileName)
+		{
+			return cnFTP.GetFileDateTime(FileName);
+		}
+		public bool FTPFileExist(string FileName)
+		{
+			return cnFTP.FtpFileExists(FileName);
+		}
+		public bool FTPDelete(string pFichier, string pRepertoire = "")
+		{
+			if (Operators.CompareString(pRepertoire, "", TextCompare: false) == 0)
+			{
+				return cnFTP.FtpDelete(pFichier);
+			}
+			// The remote current directory is switched only for the delete and then restored. An
+			// exception from FtpDelete skips the restore.
+			string currentDirectory = cnFTP.CurrentDirectory;
+			cnFTP.CurrentDirectory = pRepertoire;
+			bool result = cnFTP.FtpDelete(pFichier);
+			cnFTP.CurrentDirectory = currentDirectory;
+			return result;
+		}
+		public List<string> FTPListDirectory(string pRepertoire = "", bool pUseDedicatedThread = true)
+		{
+			string currentDirectory = cnFTP.CurrentDirectory;
+			if (Operators.CompareString(pRepertoire, "", TextCompare: false) != 0)
+			{
+				cnFTP.CurrentDirectory = pRepertoire;
+			}
+			if (pUseDedicatedThread)
+			{
+				System.Threading.Thread thread = new System.Threading.Thread(cnFTP.ListDirectory_Thread);
+				thread.Start();
+				while (thread.IsAlive)
+				{
+					Application.DoEvents();
+					System.Threading.Thread.Sleep(50);
+				}
+			}
+			else
+			{
+				cnFTP.ListDirectory_Thread();
+			}
+			// The previous directory is restored, but the result list and error are read from
+			// shared client fields, so concurrent calls on one instance would overwrite each
+			// other.
+			cnFTP.CurrentDirectory = currentDirectory;
+			LastErrorMessage = Conversions.ToString(cnFTP.LastErrorMessage);
+			return cnFTP.ListDirectory_Result;
+		}
+		public delegate void dlgFTPNotify(int pVal, int pMax);
+	}
+}
