@@ -1,11 +1,12 @@
+// Utilities.FTP.FTPclient: the FTP client under FTPClientHelper, written here on System.Net.FtpWebRequest
+// with the members FTPClientHelper calls. A path that starts with "/" counts from the login folder,
+// any other from CurrentDirectory. Each request is tried up to Retry times.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
 namespace Utilities.FTP
 {
-	// The FTP client under FTPClientHelper, on System.Net.FtpWebRequest. A path that starts with "/"
-	// counts from the login folder, any other from CurrentDirectory.
 	public class FTPclient
 	{
 		public string Hostname = "";

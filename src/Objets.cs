@@ -1,6 +1,6 @@
+// IXVINOR_ClassLib.Objets: the maker's helper library, written here with Min alone, the one member FTPClientHelper calls.
 namespace IXVINOR_ClassLib
 {
-	// The maker's helper library, of which FTPClientHelper calls Min alone.
 	public class Objets
 	{
 		public static double Min(double pVal1, double pVal2)
