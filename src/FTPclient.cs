@@ -121,7 +121,7 @@ namespace Utilities.FTP
 			List<string> result = new List<string>();
 			Try(() =>
 			{
-				using (FtpWebResponse response = Request("/" + CurrentDirectory.Trim('/') + "/", WebRequestMethods.Ftp.ListDirectory))
+				using (FtpWebResponse response = Request("", WebRequestMethods.Ftp.ListDirectory))
 				using (StreamReader reader = new StreamReader(response.GetResponseStream()))
 				{
 					string line;
