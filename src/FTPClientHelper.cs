@@ -4,7 +4,6 @@ using IXVINOR_ClassLib;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 namespace PelbeTor
 {
@@ -38,8 +37,7 @@ namespace PelbeTor
 				cnFTP.CurrentDirectory = value;
 				if (!cnFTP.CurrentDirectory.EndsWith("/"))
 				{
-					Utilities.FTP.FTPclient obj = cnFTP;
-					obj.CurrentDirectory += "/";
+					cnFTP.CurrentDirectory += "/";
 				}
 			}
 		}
@@ -82,7 +80,7 @@ namespace PelbeTor
 			_AutoDeleteOnGet = false;
 			_AutoOverwrite = true;
 			// An empty remote directory falls back to the root "/".
-			SetParams(pServer, pUserName, pPassword, pPassiveMode, pUseSSL, pLocal_CurrentDirectory, Conversions.ToString(RuntimeHelpers.GetObjectValue(Interaction.IIf(Operators.CompareString(pFTP_CurrentDirectory, "", TextCompare: false) == 0, "/", pFTP_CurrentDirectory))), pAutoDeleteOnGet);
+			SetParams(pServer, pUserName, pPassword, pPassiveMode, pUseSSL, pLocal_CurrentDirectory, Operators.CompareString(pFTP_CurrentDirectory, "", TextCompare: false) == 0 ? "/" : pFTP_CurrentDirectory, pAutoDeleteOnGet);
 		}
 		public void SetParams(string pServer, string pUserName, string pPassword, bool pPassiveMode = true, bool pUseSSL = false, string pLocal_CurrentDirectory = "", string pFTP_CurrentDirectory = "/", bool pAutoDeleteOnGet = false)
 		{
@@ -167,7 +165,7 @@ namespace PelbeTor
 						// Progress is the starting value plus bytes written, clamped to Maximum.
 						// When InitPB is false, bytes are added onto whatever value the bar
 						// already held, so several files can share one bar.
-						PB.Value = Conversions.ToInteger(Objets.Min(Conversions.ToDouble(Operators.AddObject(val, cnFTP.BytesWritten)), (double)PB.Maximum));
+						PB.Value = Conversions.ToInteger(Objets.Min(val + cnFTP.BytesWritten, PB.Maximum));
 					}
 					if (pNotifySub != null)
 					{
@@ -178,7 +176,7 @@ namespace PelbeTor
 				}
 				if (PB != null)
 				{
-					PB.Value = Conversions.ToInteger(Objets.Min(Conversions.ToDouble(Operators.AddObject(val, cnFTP.BytesWritten)), (double)PB.Maximum));
+					PB.Value = Conversions.ToInteger(Objets.Min(val + cnFTP.BytesWritten, PB.Maximum));
 				}
 				if (pNotifySub != null)
 				{
@@ -187,9 +185,9 @@ namespace PelbeTor
 				// Success is judged by byte count against the local length read before the upload
 				// started, so a file that grows or shrinks during the transfer fails here even if
 				// the server reported no error.
-				if (Operators.ConditionalCompareObjectNotEqual(cnFTP.BytesWritten, length, TextCompare: false))
+				if (cnFTP.BytesWritten != length)
 				{
-					throw new Exception(Conversions.ToString(Operators.AddObject("Le nombre d'octets envoyés est différent de la taille du fichier (" + cnFTP.BytesWritten + "/" + length + ")  LastError=", cnFTP.LastErrorMessage)));
+					throw new Exception("Le nombre d'octets envoyés est différent de la taille du fichier (" + cnFTP.BytesWritten + "/" + length + ")  LastError=" + cnFTP.LastErrorMessage);
 				}
 				if (pUseRename)
 				{
@@ -201,15 +199,15 @@ namespace PelbeTor
 					}
 					if (!cnFTP.FtpRename(cnFTP.Upload_FileDestination, pRepDestination + "/" + text, Overwrite: true))
 					{
-						LastErrorMessage = Conversions.ToString(cnFTP.LastErrorMessage);
+						LastErrorMessage = cnFTP.LastErrorMessage;
 						return false;
 					}
 				}
-				if (Operators.ConditionalCompareObjectEqual(cnFTP.LastErrorMessage, "", TextCompare: false))
+				if (Operators.CompareString(cnFTP.LastErrorMessage, "", TextCompare: false) == 0)
 				{
 					return true;
 				}
-				LastErrorMessage = Conversions.ToString(cnFTP.LastErrorMessage);
+				LastErrorMessage = cnFTP.LastErrorMessage;
 				return false;
 			}
 			if (pUseRename)
@@ -259,7 +257,7 @@ namespace PelbeTor
 					_CurrentDownloadThread.Abort();
 					return;
 				}
-				_CurrentDownloadThread.Abort(RuntimeHelpers.GetObjectValue(pStateInfo));
+				_CurrentDownloadThread.Abort(pStateInfo);
 			}
 		}
 		public bool Downloading
@@ -323,19 +321,19 @@ namespace PelbeTor
 					_Downloading = true;
 					while (_CurrentDownloadThread.IsAlive)
 					{
-						PB.Value = Conversions.ToInteger(Objets.Min(Conversions.ToDouble(Operators.AddObject(val, cnFTP.BytesRead)), (double)PB.Maximum));
+						PB.Value = Conversions.ToInteger(Objets.Min(val + cnFTP.BytesRead, PB.Maximum));
 						Application.DoEvents();
 						System.Threading.Thread.Sleep(50);
 					}
 					_Downloading = false;
-					PB.Value = Conversions.ToInteger(Objets.Min(Conversions.ToDouble(Operators.AddObject(val, cnFTP.BytesRead)), (double)PB.Maximum));
+					PB.Value = Conversions.ToInteger(Objets.Min(val + cnFTP.BytesRead, PB.Maximum));
 					// A download counts only if the bytes read equal the server-reported size; a
 					// mismatch throws and is turned into a false return by the catch below.
-					if (Operators.ConditionalCompareObjectNotEqual(cnFTP.BytesRead, fileSize, TextCompare: false))
+					if (cnFTP.BytesRead != fileSize)
 					{
-						throw new Exception(Conversions.ToString(Operators.AddObject("Le nombre d'octets reçus est différent de la taille du fichier (" + cnFTP.BytesRead + "/" + fileSize + ")  LastError=", cnFTP.LastErrorMessage)));
+						throw new Exception("Le nombre d'octets reçus est différent de la taille du fichier (" + cnFTP.BytesRead + "/" + fileSize + ")  LastError=" + cnFTP.LastErrorMessage);
 					}
-					if (Operators.ConditionalCompareObjectEqual(cnFTP.LastErrorMessage, "", TextCompare: false))
+					if (Operators.CompareString(cnFTP.LastErrorMessage, "", TextCompare: false) == 0)
 					{
 						// Auto-delete on get wins over renaming back, and DontDelete lets a single
 						// call keep the remote file.
@@ -349,7 +347,7 @@ namespace PelbeTor
 						}
 						return true;
 					}
-					LastErrorMessage = Conversions.ToString(cnFTP.LastErrorMessage);
+					LastErrorMessage = cnFTP.LastErrorMessage;
 					return false;
 				}
 				// Without a progress bar AutoOverwrite is passed through; the threaded path does
@@ -367,14 +365,13 @@ namespace PelbeTor
 					}
 					return true;
 				}
-				LastErrorMessage = Conversions.ToString(cnFTP.LastErrorMessage);
+				LastErrorMessage = cnFTP.LastErrorMessage;
 				return false;
 			}
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
-				LastErrorMessage = ex2.Message;
+				LastErrorMessage = ex.Message;
 				ProjectData.ClearProjectError();
 				return false;
 			}
@@ -393,10 +390,9 @@ namespace PelbeTor
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				// Only a message containing "(550)", the FTP file-unavailable reply, is mapped to
 				// 0; every other error is rethrown.
-				if (ZeroIfNotExist && ex2.Message.Contains("(550)"))
+				if (ZeroIfNotExist && ex.Message.Contains("(550)"))
 				{
 					fileSize = 0L;
 					ProjectData.ClearProjectError();
@@ -455,7 +451,7 @@ namespace PelbeTor
 			// shared client fields, so concurrent calls on one instance would overwrite each
 			// other.
 			cnFTP.CurrentDirectory = currentDirectory;
-			LastErrorMessage = Conversions.ToString(cnFTP.LastErrorMessage);
+			LastErrorMessage = cnFTP.LastErrorMessage;
 			return cnFTP.ListDirectory_Result;
 		}
 		public delegate void dlgFTPNotify(int pVal, int pMax);
