@@ -95,20 +95,20 @@ namespace PelbeTor
 		}
 		public bool FTPSend(string pFichier, string pRepDestination = "", ProgressBar PB = null, bool InitPB = true, string pFichierDestination = "", bool pUseRename = false, dlgFTPNotify pNotifySub = null)
 		{
-			string text = pFichierDestination;
-			if (Operators.CompareString(text, "", TextCompare: false) == 0)
+			string destinationName = pFichierDestination;
+			if (Operators.CompareString(destinationName, "", TextCompare: false) == 0)
 			{
-				text = pFichier;
+				destinationName = pFichier;
 			}
 			// Only the bare file name is kept from either path style. A separator at index 0 is
 			// not stripped, so "/x" stays "/x".
-			if (text.LastIndexOf("/") > 0)
+			if (destinationName.LastIndexOf("/") > 0)
 			{
-				text = text.Substring(checked(text.LastIndexOf("/") + 1));
+				destinationName = destinationName.Substring(checked(destinationName.LastIndexOf("/") + 1));
 			}
-			if (text.LastIndexOf("\\") > 0)
+			if (destinationName.LastIndexOf("\\") > 0)
 			{
-				text = text.Substring(checked(text.LastIndexOf("\\") + 1));
+				destinationName = destinationName.Substring(checked(destinationName.LastIndexOf("\\") + 1));
 			}
 			try
 			{
@@ -124,7 +124,7 @@ namespace PelbeTor
 				ProjectData.SetProjectError(ex);
 				ProjectData.ClearProjectError();
 			}
-			int val = 0;
+			int startValue = 0;
 			if (PB != null || pNotifySub != null)
 			{
 				FileInfo fileInfo = new FileInfo(pFichier);
@@ -138,7 +138,7 @@ namespace PelbeTor
 						// file over about 2 GB overflows the checked cast and throws.
 						PB.Maximum = checked((int)(PB.Value + length));
 					}
-					val = PB.Value;
+					startValue = PB.Value;
 				}
 				cnFTP.Upload_FileSource = pFichier;
 				cnFTP.Upload_FileDestination = pRepDestination;
@@ -147,11 +147,11 @@ namespace PelbeTor
 					// With pUseRename the file is written as name.sndtmp and renamed only after
 					// the byte count matches, so readers of the final name never see a partial
 					// file.
-					cnFTP.Upload_FileDestination += "/" + text + ".sndtmp";
+					cnFTP.Upload_FileDestination += "/" + destinationName + ".sndtmp";
 				}
 				else
 				{
-					cnFTP.Upload_FileDestination += "/" + text;
+					cnFTP.Upload_FileDestination += "/" + destinationName;
 				}
 				// The upload runs on a worker thread while this loop pumps the message queue, so
 				// the form stays responsive and the bar moves; re-entrant UI events can fire
@@ -165,7 +165,7 @@ namespace PelbeTor
 						// Progress is the starting value plus bytes written, clamped to Maximum.
 						// When InitPB is false, bytes are added onto whatever value the bar
 						// already held, so several files can share one bar.
-						PB.Value = Conversions.ToInteger(Objets.Min(val + cnFTP.BytesWritten, PB.Maximum));
+						PB.Value = Conversions.ToInteger(Objets.Min(startValue + cnFTP.BytesWritten, PB.Maximum));
 					}
 					if (pNotifySub != null)
 					{
@@ -176,7 +176,7 @@ namespace PelbeTor
 				}
 				if (PB != null)
 				{
-					PB.Value = Conversions.ToInteger(Objets.Min(val + cnFTP.BytesWritten, PB.Maximum));
+					PB.Value = Conversions.ToInteger(Objets.Min(startValue + cnFTP.BytesWritten, PB.Maximum));
 				}
 				if (pNotifySub != null)
 				{
@@ -193,11 +193,11 @@ namespace PelbeTor
 				{
 					// An existing target is deleted first, so a rename that fails leaves neither
 					// the old file nor the new one under the final name.
-					if (cnFTP.FtpFileExists(pRepDestination + "/" + text))
+					if (cnFTP.FtpFileExists(pRepDestination + "/" + destinationName))
 					{
-						cnFTP.FtpDelete(pRepDestination + "/" + text);
+						cnFTP.FtpDelete(pRepDestination + "/" + destinationName);
 					}
-					if (!cnFTP.FtpRename(cnFTP.Upload_FileDestination, pRepDestination + "/" + text, Overwrite: true))
+					if (!cnFTP.FtpRename(cnFTP.Upload_FileDestination, pRepDestination + "/" + destinationName, Overwrite: true))
 					{
 						LastErrorMessage = cnFTP.LastErrorMessage;
 						return false;
@@ -212,20 +212,20 @@ namespace PelbeTor
 			}
 			if (pUseRename)
 			{
-				bool flag = cnFTP.Upload(pFichier, pRepDestination + "/" + text + ".sndtmp");
-				if (flag)
+				bool result = cnFTP.Upload(pFichier, pRepDestination + "/" + destinationName + ".sndtmp");
+				if (result)
 				{
-					if (cnFTP.FtpFileExists(pRepDestination + "/" + text))
+					if (cnFTP.FtpFileExists(pRepDestination + "/" + destinationName))
 					{
-						cnFTP.FtpDelete(pRepDestination + "/" + text);
+						cnFTP.FtpDelete(pRepDestination + "/" + destinationName);
 					}
 					// This path renames with Overwrite false, while the progress path passes true;
 					// the earlier delete is what clears the target here.
-					flag = cnFTP.FtpRename(pRepDestination + "/" + text + ".sndtmp", pRepDestination + "/" + text, Overwrite: false);
+					result = cnFTP.FtpRename(pRepDestination + "/" + destinationName + ".sndtmp", pRepDestination + "/" + destinationName, Overwrite: false);
 				}
-				return flag;
+				return result;
 			}
-			return cnFTP.Upload(pFichier, pRepDestination + "/" + text);
+			return cnFTP.Upload(pFichier, pRepDestination + "/" + destinationName);
 		}
 		public bool FTPMkDir(string pRep)
 		{
@@ -271,41 +271,41 @@ namespace PelbeTor
 		{
 			try
 			{
-				int val = 0;
-				string text = pFileName;
-				string text2 = pFichierDestination;
-				if (Operators.CompareString(text2, "", TextCompare: false) == 0)
+				int startValue = 0;
+				string remoteFileName = pFileName;
+				string localFileName = pFichierDestination;
+				if (Operators.CompareString(localFileName, "", TextCompare: false) == 0)
 				{
-					text2 = pFileName;
+					localFileName = pFileName;
 				}
-				string text3 = pRepDestination;
-				if (Operators.CompareString(text3, "", TextCompare: false) == 0)
+				string localFolder = pRepDestination;
+				if (Operators.CompareString(localFolder, "", TextCompare: false) == 0)
 				{
-					text3 = Local_CurrentDirectory;
+					localFolder = Local_CurrentDirectory;
 				}
-				if (!text3.EndsWith("\\") && !text3.EndsWith("/"))
+				if (!localFolder.EndsWith("\\") && !localFolder.EndsWith("/"))
 				{
-					text3 += "\\";
+					localFolder += "\\";
 				}
-				if (text2.LastIndexOf("/") > 0)
+				if (localFileName.LastIndexOf("/") > 0)
 				{
-					text2 = text2.Substring(checked(text2.LastIndexOf("/") + 1));
+					localFileName = localFileName.Substring(checked(localFileName.LastIndexOf("/") + 1));
 				}
-				if (text2.LastIndexOf("\\") > 0)
+				if (localFileName.LastIndexOf("\\") > 0)
 				{
-					text2 = text2.Substring(checked(text2.LastIndexOf("\\") + 1));
+					localFileName = localFileName.Substring(checked(localFileName.LastIndexOf("\\") + 1));
 				}
 				if (pUseRename)
 				{
 					// With pUseRename the remote file is first renamed to name.dwntmp, which marks
 					// it as being fetched. On success it is either deleted or renamed back; on
 					// failure it keeps the .dwntmp name.
-					text = pFileName + ".dwntmp";
-					cnFTP.FtpRename(pFileName, text, Overwrite: false);
+					remoteFileName = pFileName + ".dwntmp";
+					cnFTP.FtpRename(pFileName, remoteFileName, Overwrite: false);
 				}
 				// The size is taken from the renamed name, so it matches the file actually
 				// downloaded and the later byte-count check.
-				long fileSize = cnFTP.GetFileSize(text, false);
+				long fileSize = cnFTP.GetFileSize(remoteFileName, false);
 				if (PB != null)
 				{
 					if (InitPB && fileSize > 0)
@@ -313,20 +313,20 @@ namespace PelbeTor
 						PB.Value = PB.Minimum;
 						PB.Maximum = checked((int)(PB.Value + fileSize));
 					}
-					val = PB.Value;
-					cnFTP.Download_FileSource = text;
-					cnFTP.Download_FileDestination = text3 + text2;
+					startValue = PB.Value;
+					cnFTP.Download_FileSource = remoteFileName;
+					cnFTP.Download_FileDestination = localFolder + localFileName;
 					_CurrentDownloadThread = new System.Threading.Thread(cnFTP.Download_Thread);
 					_CurrentDownloadThread.Start();
 					_Downloading = true;
 					while (_CurrentDownloadThread.IsAlive)
 					{
-						PB.Value = Conversions.ToInteger(Objets.Min(val + cnFTP.BytesRead, PB.Maximum));
+						PB.Value = Conversions.ToInteger(Objets.Min(startValue + cnFTP.BytesRead, PB.Maximum));
 						Application.DoEvents();
 						System.Threading.Thread.Sleep(50);
 					}
 					_Downloading = false;
-					PB.Value = Conversions.ToInteger(Objets.Min(val + cnFTP.BytesRead, PB.Maximum));
+					PB.Value = Conversions.ToInteger(Objets.Min(startValue + cnFTP.BytesRead, PB.Maximum));
 					// A download counts only if the bytes read equal the server-reported size; a
 					// mismatch throws and is turned into a false return by the catch below.
 					if (cnFTP.BytesRead != fileSize)
@@ -339,11 +339,11 @@ namespace PelbeTor
 						// call keep the remote file.
 						if (_AutoDeleteOnGet && !DontDelete)
 						{
-							cnFTP.FtpDelete(text);
+							cnFTP.FtpDelete(remoteFileName);
 						}
 						else if (pUseRename)
 						{
-							cnFTP.FtpRename(text, pFileName, Overwrite: false);
+							cnFTP.FtpRename(remoteFileName, pFileName, Overwrite: false);
 						}
 						return true;
 					}
@@ -352,16 +352,16 @@ namespace PelbeTor
 				}
 				// Without a progress bar AutoOverwrite is passed through; the threaded path does
 				// not pass it.
-				if (cnFTP.Download(text, text3 + text2, AutoOverwrite))
+				if (cnFTP.Download(remoteFileName, localFolder + localFileName, AutoOverwrite))
 				{
 					LastErrorMessage = "";
 					if (_AutoDeleteOnGet && !DontDelete)
 					{
-						cnFTP.FtpDelete(text);
+						cnFTP.FtpDelete(remoteFileName);
 					}
 					else if (pUseRename)
 					{
-						cnFTP.FtpRename(text, pFileName, Overwrite: false);
+						cnFTP.FtpRename(remoteFileName, pFileName, Overwrite: false);
 					}
 					return true;
 				}
