@@ -127,8 +127,7 @@ namespace PelbeTor
 			int startValue = 0;
 			if (PB != null || pNotifySub != null)
 			{
-				FileInfo fileInfo = new FileInfo(pFichier);
-				long length = fileInfo.Length;
+				long length = new FileInfo(pFichier).Length;
 				if (PB != null)
 				{
 					if (InitPB && length > 0)
