@@ -128,14 +128,15 @@ namespace PelbeTor
 			if (PB != null || pNotifySub != null)
 			{
 				long length = new FileInfo(pFichier).Length;
+				// The bar and pNotifySub count in steps of bytesPerStep bytes, 1 below about 2 GB, so
+				// that the file size fits their int values.
+				long bytesPerStep = length / int.MaxValue + 1;
 				if (PB != null)
 				{
 					if (InitPB && length > 0)
 					{
 						PB.Value = PB.Minimum;
-						// The bar maximum is its current value plus the file size in bytes, so a
-						// file over about 2 GB overflows the checked cast and throws.
-						PB.Maximum = checked((int)(PB.Value + length));
+						PB.Maximum = checked((int)(PB.Value + length / bytesPerStep));
 					}
 					startValue = PB.Value;
 				}
@@ -161,25 +162,25 @@ namespace PelbeTor
 				{
 					if (PB != null)
 					{
-						// Progress is the starting value plus bytes written, clamped to Maximum.
-						// When InitPB is false, bytes are added onto whatever value the bar
+						// Progress is the starting value plus steps written, clamped to Maximum.
+						// When InitPB is false, steps are added onto whatever value the bar
 						// already held, so several files can share one bar.
-						PB.Value = Conversions.ToInteger(Objets.Min(startValue + cnFTP.BytesWritten, PB.Maximum));
+						PB.Value = Conversions.ToInteger(Objets.Min(startValue + cnFTP.BytesWritten / bytesPerStep, PB.Maximum));
 					}
 					if (pNotifySub != null)
 					{
-						pNotifySub(Conversions.ToInteger(cnFTP.BytesWritten), checked((int)length));
+						pNotifySub(Conversions.ToInteger(cnFTP.BytesWritten / bytesPerStep), checked((int)(length / bytesPerStep)));
 					}
 					Application.DoEvents();
 					System.Threading.Thread.Sleep(100);
 				}
 				if (PB != null)
 				{
-					PB.Value = Conversions.ToInteger(Objets.Min(startValue + cnFTP.BytesWritten, PB.Maximum));
+					PB.Value = Conversions.ToInteger(Objets.Min(startValue + cnFTP.BytesWritten / bytesPerStep, PB.Maximum));
 				}
 				if (pNotifySub != null)
 				{
-					pNotifySub(Conversions.ToInteger(cnFTP.BytesWritten), checked((int)length));
+					pNotifySub(Conversions.ToInteger(cnFTP.BytesWritten / bytesPerStep), checked((int)(length / bytesPerStep)));
 				}
 				// Success is judged by byte count against the local length read before the upload
 				// started, so a file that grows or shrinks during the transfer fails here even if
@@ -305,12 +306,14 @@ namespace PelbeTor
 				// The size is taken from the renamed name, so it matches the file actually
 				// downloaded and the later byte-count check.
 				long fileSize = cnFTP.GetFileSize(remoteFileName, false);
+				// As in FTPSend, the bar counts in steps of bytesPerStep bytes so that the size fits.
+				long bytesPerStep = fileSize / int.MaxValue + 1;
 				if (PB != null)
 				{
 					if (InitPB && fileSize > 0)
 					{
 						PB.Value = PB.Minimum;
-						PB.Maximum = checked((int)(PB.Value + fileSize));
+						PB.Maximum = checked((int)(PB.Value + fileSize / bytesPerStep));
 					}
 					startValue = PB.Value;
 					cnFTP.Download_FileSource = remoteFileName;
@@ -320,12 +323,12 @@ namespace PelbeTor
 					_Downloading = true;
 					while (_CurrentDownloadThread.IsAlive)
 					{
-						PB.Value = Conversions.ToInteger(Objets.Min(startValue + cnFTP.BytesRead, PB.Maximum));
+						PB.Value = Conversions.ToInteger(Objets.Min(startValue + cnFTP.BytesRead / bytesPerStep, PB.Maximum));
 						Application.DoEvents();
 						System.Threading.Thread.Sleep(50);
 					}
 					_Downloading = false;
-					PB.Value = Conversions.ToInteger(Objets.Min(startValue + cnFTP.BytesRead, PB.Maximum));
+					PB.Value = Conversions.ToInteger(Objets.Min(startValue + cnFTP.BytesRead / bytesPerStep, PB.Maximum));
 					// A download counts only if the bytes read equal the server-reported size; a
 					// mismatch throws and is turned into a false return by the catch below.
 					if (cnFTP.BytesRead != fileSize)

@@ -88,6 +88,14 @@ public class FTPClientHelperTests : IDisposable
 		bar.Maximum = 100000;
 		Assert.True(Ftp.FTPSend(file, Remote, bar, false));
 		Assert.Equal(60000, bar.Value);
+		// A 3 GB file counts in steps of two bytes; a folder of its name makes the server refuse it at once.
+		string huge = Path.Combine(Local, "huge.bin");
+		using (FileStream stream = File.Create(huge)) stream.SetLength(3L << 30);
+		Ftp.FTPMkDir(Remote + "/huge.bin");
+		Exception ex = Assert.Throws<Exception>(() => Ftp.FTPSend(huge, Remote, bar, pNotifySub: (v, m) => max = m));
+		Assert.Contains("(0/3221225472)", ex.Message);
+		Assert.Equal(1610612736, bar.Maximum);
+		Assert.Equal(1610612736, max);
 	}
 
 	[Fact]
@@ -134,7 +142,14 @@ public class FTPClientHelperTests : IDisposable
 	[Fact]
 	public void KillCurrentDownloadThread_CancelsFetch()
 	{
-		Ftp.FTPSend(MakeFile("big.bin", 1000000), Remote);
+		// A 3 GB file, written at its last byte alone: the bar counts it in steps of two bytes.
+		Ftp.FTPMkDir(Remote);
+		FtpWebRequest request = (FtpWebRequest)WebRequest.Create("ftp://" + Server + "/" + Remote + "/big.bin");
+		request.Method = WebRequestMethods.Ftp.UploadFile;
+		request.Credentials = new NetworkCredential("ftptest", "ftptest");
+		request.ContentOffset = (3L << 30) - 1;
+		using (Stream stream = request.GetRequestStream()) stream.WriteByte(0);
+		request.GetResponse().Close();
 		bool sawDownloading = false;
 		Thread killer = new Thread(() =>
 		{
@@ -143,8 +158,10 @@ public class FTPClientHelperTests : IDisposable
 			Ftp.KillCurrentDownloadThread();
 		});
 		killer.Start();
-		Assert.False(Ftp.FTPGet(Remote + "/big.bin", Local, "", new ProgressBar()));
+		ProgressBar bar = new ProgressBar();
+		Assert.False(Ftp.FTPGet(Remote + "/big.bin", Local, "", bar));
 		Assert.True(sawDownloading);
+		Assert.Equal(1610612736, bar.Maximum);
 		Assert.False(Ftp.Downloading);
 	}
 
